@@ -33,7 +33,7 @@ namespace OpenSubtitles
         private const string ENDPOINT_SUBTITLE_SEARCH = "subtitles";
         private const string ENDPOINT_DOWNLOAD = "download";
 
-        private string baseUrl = API_BASE + API_SUFFIX;
+        private string baseUrl = (Plugin.Instance.ApiUrl ?? API_BASE) + API_SUFFIX;
 
         Dictionary<string, string> ApiHeaders;
 

@@ -1,0 +1,8 @@
+namespace OpenSubtitles
+{
+    public class OpenSubtitleOptions
+    {
+        public string Username { get; set; }
+        public string PasswordHash { get; set; }
+    }
+}
