@@ -107,7 +107,7 @@ namespace OpenSubtitles
             // does not leave it in the headers sent by every later request.
             var headers = ApiHeaders.ToDictionary(entry => entry.Key,
                                                entry => entry.Value);
-            headers.Add("Bearer", _token);
+            headers.Add("Authorization", "Bearer " + _token);
 
             var request = BuildPostRequestOptions(
                 ENDPOINT_DOWNLOAD,

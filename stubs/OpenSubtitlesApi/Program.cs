@@ -104,7 +104,7 @@ namespace OpenSubtitlesApi
             {
                 var form = await request.ReadFormAsync();
                 User? user;
-                lock (tokens) tokens.TryGetValue(request.Headers["Bearer"].ToString(), out user);
+                lock (tokens) tokens.TryGetValue(request.Headers.Authorization.ToString() is var auth && auth.StartsWith("Bearer ") ? auth[7..] : "", out user);
                 if (user == null)
                 {
                     return Message(406, "Invalid or expired token");
