@@ -121,7 +121,7 @@ namespace OpenSubtitles
                 // A 429 stamps the time so that CheckRateLimit can hold back the next calls; it is
                 // checked before the other codes so the caller gets the specific rate-limit
                 // exception.
-                if (response.StatusCode.Equals((HttpStatusCode)429))
+                if (response.StatusCode.Equals(HttpStatusCode.TooManyRequests))
                 {
                     _lastRateLimitException = DateTimeOffset.UtcNow;
                     throw new RateLimitExceededException("COM: OpenSubtitles rate limit reached");
@@ -473,7 +473,7 @@ namespace OpenSubtitles
             using (var response = await _httpClient.GetResponse(requestOptions).ConfigureAwait(false))
             using (var stream = response.Content)
             {
-                if (response.StatusCode.Equals((HttpStatusCode)429))
+                if (response.StatusCode.Equals(HttpStatusCode.TooManyRequests))
                 {
                     _lastRateLimitException = DateTimeOffset.UtcNow;
                     throw new RateLimitExceededException("COM: OpenSubtitles rate limit reached");
@@ -521,7 +521,7 @@ namespace OpenSubtitles
                 using (var response = await _httpClient.GetResponse(requestOptions).ConfigureAwait(false))
                 using (var stream = response.Content)
                 {
-                    if (response.StatusCode.Equals((HttpStatusCode)429))
+                    if (response.StatusCode.Equals(HttpStatusCode.TooManyRequests))
                     {
                         _lastRateLimitException = DateTimeOffset.UtcNow;
                         throw new RateLimitExceededException("COM: OpenSubtitles rate limit reached");
