@@ -457,7 +457,7 @@ namespace OpenSubtitles
             var requestOptions = new HttpRequestOptions
             {
                 CancellationToken = cancellationToken,
-                Url = $"{baseUrl}/subtitles?{openSubtitlesQuery.ToString().TrimStart('&')}",
+                Url = $"{baseUrl}/{ENDPOINT_SUBTITLE_SEARCH}?{openSubtitlesQuery.ToString().TrimStart('&')}",
                 UserAgent = Plugin.Instance.UserAgent,
                 AcceptHeader = "application/json"
             };
