@@ -101,7 +101,7 @@ namespace OpenSubtitles
             // Waits out any recent rate-limit hit before spending a request on the download quota.
             await CheckRateLimit(cancellationToken).ConfigureAwait(false);
             
-            var parmsDict = new Dictionary<string, string>() { { "file_id", id.ToString() } };
+            var parmsDict = new Dictionary<string, string>() { { "file_id", id } };
 
             // The shared ApiHeaders dictionary is copied so that adding the per-call token header
             // does not leave it in the headers sent by every later request.
