@@ -273,13 +273,13 @@ namespace OpenSubtitles
         public string NormalizeLanguage(
             string language,
             string country,
-            string[] tmdbLanguages)
+            string[] languageCodes)
         {
             // A null or empty language is returned unchanged, so the search then runs without a
             // language filter value.
             if (!string.IsNullOrEmpty(language))
             {
-                return FindBestLanguage(language, country, tmdbLanguages);
+                return FindBestLanguage(language, country, languageCodes);
             }
 
             return language;
@@ -293,7 +293,7 @@ namespace OpenSubtitles
         private string FindBestLanguage(
             string language,
             string country,
-            string[] tmdbLanguages)
+            string[] languageCodes)
         {
             var parts = language.Split(new[] { '-' }, StringSplitOptions.RemoveEmptyEntries);
 
@@ -301,14 +301,14 @@ namespace OpenSubtitles
             // "pt-PT" never becomes "pt-PT-BR".
             if (parts.Length == 1 && !string.IsNullOrEmpty(country))
             {
-                var result = FindExactMatch(language + "-" + country, tmdbLanguages);
+                var result = FindExactMatch(language + "-" + country, languageCodes);
                 if (result != null)
                 {
                     return result;
                 }
             }
 
-            var languageResult = FindExactMatch(language, tmdbLanguages);
+            var languageResult = FindExactMatch(language, languageCodes);
             if (languageResult != null)
             {
                 return languageResult;
@@ -316,13 +316,13 @@ namespace OpenSubtitles
 
             // parts[0] exists only when the language has a non-dash character; a language made
             // only of dashes splits to no parts and this line throws.
-            languageResult = FindExactMatch(parts[0], tmdbLanguages);
+            languageResult = FindExactMatch(parts[0], languageCodes);
             if (languageResult != null)
             {
                 return languageResult;
             }
 
-            languageResult = FindExactMatch(parts[0] + "-" + parts[0], tmdbLanguages);
+            languageResult = FindExactMatch(parts[0] + "-" + parts[0], languageCodes);
             if (languageResult != null)
             {
                 return languageResult;
@@ -330,7 +330,7 @@ namespace OpenSubtitles
 
             if (!string.IsNullOrEmpty(country))
             {
-                languageResult = FindExactMatch(parts[0] + "-" + country, tmdbLanguages);
+                languageResult = FindExactMatch(parts[0] + "-" + country, languageCodes);
                 if (languageResult != null)
                 {
                     return languageResult;
@@ -339,15 +339,15 @@ namespace OpenSubtitles
 
             // A prefix match takes the first code in array order that starts with the text, so
             // "en" may yield whichever English variant the service lists first.
-            return FindAnyMatch(language, tmdbLanguages) ?? FindAnyMatch(parts[0], tmdbLanguages) ?? language;
+            return FindAnyMatch(language, languageCodes) ?? FindAnyMatch(parts[0], languageCodes) ?? language;
         }
 
         /// <summary>
         /// Case-insensitive comparison, but the returned value keeps the casing used in the list.
         /// </summary>
-        private string FindExactMatch(string language, string[] tmdbLanguages)
+        private string FindExactMatch(string language, string[] languageCodes)
         {
-            foreach (var lang in tmdbLanguages)
+            foreach (var lang in languageCodes)
             {
                 if (string.Equals(language, lang, StringComparison.OrdinalIgnoreCase))
                 {
@@ -358,9 +358,9 @@ namespace OpenSubtitles
             return null;
         }
 
-        private string FindAnyMatch(string language, string[] tmdbLanguages)
+        private string FindAnyMatch(string language, string[] languageCodes)
         {
-            foreach (var lang in tmdbLanguages)
+            foreach (var lang in languageCodes)
             {
                 if (!string.IsNullOrEmpty(lang) && lang.StartsWith(language, StringComparison.OrdinalIgnoreCase))
                 {
