@@ -422,7 +422,7 @@ namespace OpenSubtitles
 
             foreach (var query in queries)
             {
-                openSubtitlesQuery.languages = query.SubLangaugeId;
+                openSubtitlesQuery.languages = query.SubLanguageId;
 
                 if (!string.IsNullOrWhiteSpace(query.MovieHash) && query.MovieByteSize > 0)
                 {

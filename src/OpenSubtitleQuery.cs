@@ -2,12 +2,12 @@ namespace OpenSubtitles
 {
     public class OpenSubtitleQuery
     {
-        public OpenSubtitleQuery(string subLangaugeId)
+        public OpenSubtitleQuery(string subLanguageId)
         {
-            SubLangaugeId = subLangaugeId;
+            SubLanguageId = subLanguageId;
         }
 
-        public string SubLangaugeId { get; }
+        public string SubLanguageId { get; }
         public string MovieHash { get; set; }
         public long MovieByteSize { get; set; }
         public string Filename { get; set; }
